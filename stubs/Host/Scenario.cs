@@ -16,6 +16,8 @@ public static class Scenario
     // Each slot is a square on screen; the container grid sits below the player's.
     private const float SlotSize = 100f;
     private const float ContainerTop = 1000f;
+    // Where the pointer rests when it is off both grids.
+    private static readonly Vector3 Away = new(-SlotSize, -SlotSize, 0f);
 
     public static void Run(TextReader input)
     {
@@ -90,10 +92,9 @@ public static class Scenario
                 }
                 break;
             case "hover":
-                // "hover none" moves the pointer off both grids.
                 float top = words[1] == "player" ? 0f : ContainerTop;
                 ZInput.pointerPosition = words[1] == "none"
-                    ? new Vector3(-SlotSize, -SlotSize, 0f)
+                    ? Away
                     : new Vector3((Int(words[2]) + 0.5f) * SlotSize, top + (Int(words[3]) + 0.5f) * SlotSize, 0f);
                 break;
             case "press":
@@ -139,7 +140,7 @@ public static class Scenario
                 Player.m_localPlayer!.Teleporting = on;
                 break;
             case "owner":
-                (gui.m_currentContainer ?? throw new ArgumentException("no container is open")).Owned = on;
+                OpenContainer(gui).Owned = on;
                 break;
             default:
                 throw new ArgumentException($"unknown setting '{flag}'");
@@ -152,7 +153,7 @@ public static class Scenario
         TextInput.Visible = false;
         InventoryGui.StackPending = false;
         Chat.instance = new Chat();
-        ZInput.pointerPosition = new Vector3(-SlotSize, -SlotSize, 0f);
+        ZInput.pointerPosition = Away;
         Input.Down.Clear();
         Input.Held.Clear();
     }
@@ -178,9 +179,10 @@ public static class Scenario
     }
 
     private static Inventory Side(InventoryGui gui, string side) =>
-        side == "player"
-            ? Player.m_localPlayer!.GetInventory()
-            : (gui.m_currentContainer ?? throw new ArgumentException("no container is open")).GetInventory();
+        side == "player" ? Player.m_localPlayer!.GetInventory() : OpenContainer(gui).GetInventory();
+
+    private static Container OpenContainer(InventoryGui gui) =>
+        gui.m_currentContainer ?? throw new ArgumentException("no container is open");
 
     private static void Print(string side, Inventory? inventory)
     {
