@@ -395,10 +395,10 @@ internal static class Restocker
 
         // Index of the last row: with 4 rows the top-first order is 0,1,2,3 and the bottom-first
         // order is 3,2,1,0.
-        int height = inventory.GetHeight() - 1;
-        for (int rowIndex = 0; rowIndex <= height; rowIndex++)
+        int lastRow = inventory.GetHeight() - 1;
+        for (int rowIndex = 0; rowIndex <= lastRow; rowIndex++)
         {
-            int y = preferTop ? rowIndex : height - rowIndex;
+            int y = preferTop ? rowIndex : lastRow - rowIndex;
             for (int x = 0; x < inventory.GetWidth(); x++)
             {
                 if (inventory.GetItemAt(x, y) == null)
